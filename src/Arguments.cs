@@ -16,7 +16,7 @@ namespace Solution.Cmd.Helper
         public const string SolutionFilePathArg = "/solutionfilepath:";
         public const string LogFilePathArg = "/logfilepath:";
         public const string ConfirmPromptArg = "/confirmprompt";
-        public const string HideHeaderArg = "/hideheader:";
+        public const string HideHeaderArg = "/hideheader";
         /// <summary>
         /// Switches match by StartsWith, so any argument that merely begins with one of these, such
         /// as "/managedx", also sets the flag.

@@ -44,7 +44,7 @@ namespace Solution.Cmd.Helper
             {
                 return true;
             }
-            else if (key.Key == ConsoleKey.NumPad1)
+            else if (key.Key == ConsoleKey.NumPad1 || key.Key == ConsoleKey.D1)
             {
                 return true;
             }

@@ -21,8 +21,8 @@ namespace Solution.Cmd.Helper
     class Program
     {
         /// <summary>
-        /// Set by Execute when an operation throws. Main turns it into exit code 1, and GetProgress
-        /// stops polling once it is set.
+        /// Set by Execute when an attempt throws and cleared when the next attempt starts. Main turns
+        /// it into exit code 1, and GetProgress stops polling once it is set.
         /// </summary>
         static bool HasFailed = false;
 
@@ -99,8 +99,7 @@ namespace Solution.Cmd.Helper
 
             Logger.Write("***************************************************************************************************************");
 
-            // When a retry succeeds, HasFailed stays true from the earlier attempt, so the exit
-            // code is still 1.
+            // HasFailed tells of the last attempt, so a successful retry exits with 0.
             if (HasFailed)
             {
                 return 1;
@@ -168,6 +167,8 @@ namespace Solution.Cmd.Helper
         internal static void Execute(CommandArgs command)
         {
             Logger.Write("Execution start");
+
+            HasFailed = false;
 
             Stopwatch w = new Stopwatch();
 
@@ -313,7 +314,7 @@ namespace Solution.Cmd.Helper
             {
                 ConsoleHelper.WriteError(string.Format("Request return to many results for solution name : {0}", command.SolutionName));
 
-                ConsoleHelper.WriteError(string.Format("Request return to many results for solution name : {0}", command.SolutionName));
+                Logger.Write(string.Format("Delete stop : Request return to many results for solution name : {0}", command.SolutionName));
             }
         }
 
@@ -526,8 +527,6 @@ namespace Solution.Cmd.Helper
                 // reads "42.50%".
                 decimal progress = Convert.ToDecimal(importJob["progress"]);
 
-                ConsoleHelper.RenderConsoleProgress((int)progress, string.Format("Importing solution ... ({0}%)", progress.ToString("0.00")));
-
                 // A completedon value ends polling even when progress is below 100.
                 if (importJob.Attributes.Contains("completedon"))
                 {
@@ -547,6 +546,9 @@ namespace Solution.Cmd.Helper
                 {
                     IsCurrentImportRunning = true;
                 }
+
+                // Drawn after the checks, since drawing throws when the output is redirected.
+                ConsoleHelper.RenderConsoleProgress((int)progress, string.Format("Importing solution ... ({0}%)", progress.ToString("0.00")));
             }
             catch (Exception)
             {
