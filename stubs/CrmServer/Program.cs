@@ -133,7 +133,15 @@ namespace CrmServer
                 error = ex;
             }
 
-            Reply(context, operation, result, error);
+            try
+            {
+                Reply(context, operation, result, error);
+            }
+            catch (Exception ex)
+            {
+                // The client went away before the answer, as a stopped tool does during an import.
+                Console.WriteLine("  not answered: {0}", ex.Message);
+            }
         }
 
         static DataContractSerializer Serializer(Type type, XName name)
