@@ -100,25 +100,27 @@ namespace CrmServer
                         result = Execute(request);
                         break;
 
-                    case "Retrieve":
-                        Console.WriteLine("Retrieve {0} {1}", (string)call.Element(Services + "entityName"), (Guid)call.Element(Services + "id"));
-                        lock (Tables)
-                        {
-                            result = Project(Find((string)call.Element(Services + "entityName"), (Guid)call.Element(Services + "id")), Read<ColumnSet>(call.Element(Services + "columnSet")));
-                        }
-                        break;
-
                     case "RetrieveMultiple":
                         QueryExpression query = (QueryExpression)Read<QueryBase>(call.Element(Services + "query"));
                         Console.WriteLine("RetrieveMultiple {0}", query.EntityName);
                         result = RetrieveMultiple(query);
                         break;
 
+                    case "Retrieve":
                     case "Delete":
-                        Console.WriteLine("Delete {0} {1}", (string)call.Element(Services + "entityName"), (Guid)call.Element(Services + "id"));
+                        string entityName = (string)call.Element(Services + "entityName");
+                        Guid id = (Guid)call.Element(Services + "id");
+                        Console.WriteLine("{0} {1} {2}", operation, entityName, id);
                         lock (Tables)
                         {
-                            Delete((string)call.Element(Services + "entityName"), (Guid)call.Element(Services + "id"));
+                            if (operation == "Delete")
+                            {
+                                Delete(entityName, id);
+                            }
+                            else
+                            {
+                                result = Project(Find(entityName, id), Read<ColumnSet>(call.Element(Services + "columnSet")));
+                            }
                         }
                         break;
 

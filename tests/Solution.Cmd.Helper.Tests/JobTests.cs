@@ -52,6 +52,14 @@ namespace Solution.Cmd.Helper.Tests
             get { lock (this.serverOutput) { return this.serverOutput.ToString(); } }
         }
 
+        /// <summary>
+        /// The stand-in's lines after the one that says where it serves: a line per request.
+        /// </summary>
+        string[] ServerRequests
+        {
+            get { return this.ServerOutput.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray(); }
+        }
+
         void StartServer(int pauseMilliseconds = 0)
         {
             this.server = Start("CrmServer.exe", this.url, pauseMilliseconds.ToString());
@@ -164,7 +172,7 @@ namespace Solution.Cmd.Helper.Tests
             Assert.Contains("Invalid command line parameters : " + reason.Replace("{folder}", this.folder), run.Item2);
             Assert.Contains("/operation:value (import, export, delete, publish)", run.Item2);
             Assert.DoesNotContain("Connection to CRM", run.Item2);
-            Assert.DoesNotContain("Retrieve", this.ServerOutput);
+            Assert.Empty(this.ServerRequests);
         }
 
         [Fact]
@@ -185,7 +193,7 @@ namespace Solution.Cmd.Helper.Tests
 
             Assert.Equal(3, run.Item1);
             Assert.Contains("Do you want to continue?", run.Item2);
-            Assert.DoesNotContain("Execute", this.ServerOutput);
+            Assert.Empty(this.ServerRequests);
         }
 
         [Fact]
@@ -197,7 +205,7 @@ namespace Solution.Cmd.Helper.Tests
 
             Assert.Equal(1, run.Item1);
             Assert.Contains("The connection string has no Url", run.Item2);
-            Assert.DoesNotContain("Execute", this.ServerOutput);
+            Assert.Empty(this.ServerRequests);
         }
 
         [Fact]
@@ -265,7 +273,7 @@ namespace Solution.Cmd.Helper.Tests
 
             Assert.Equal(0, run.Item1);
             Assert.Contains("Retrieving current solution import status ...", run.Item2);
-            Assert.Equal(1, this.ServerOutput.Split('\n').Count(line => line.Contains("Execute ImportSolution")));
+            Assert.Single(this.ServerRequests, line => line == "Execute ImportSolution");
             Assert.Equal("success", (string)XElement.Load(Path.Combine(this.folder, "import.xml")).Attribute("result"));
         }
 
