@@ -21,8 +21,8 @@ namespace Solution.Cmd.Helper
     class Program
     {
         /// <summary>
-        /// Set by Execute when an attempt throws and cleared when the next attempt starts. Main turns
-        /// it into exit code 1, and GetProgress stops polling once it is set.
+        /// Set when an attempt fails and cleared when the next attempt starts. Main turns it into
+        /// exit code 1, and GetProgress stops polling once it is set.
         /// </summary>
         static bool HasFailed = false;
 
@@ -308,6 +308,8 @@ namespace Solution.Cmd.Helper
 
                 Logger.Write(string.Format("Delete stop : Unable to find solution with name : {0}", command.SolutionName));
 
+                HasFailed = true;
+
                 return;
             }
             else if (solutions.Entities.Count > 1)
@@ -315,6 +317,8 @@ namespace Solution.Cmd.Helper
                 ConsoleHelper.WriteError(string.Format("Request return to many results for solution name : {0}", command.SolutionName));
 
                 Logger.Write(string.Format("Delete stop : Request return to many results for solution name : {0}", command.SolutionName));
+
+                HasFailed = true;
             }
         }
 
@@ -387,7 +391,7 @@ namespace Solution.Cmd.Helper
 
                 // Polls on its own connection, because the shared service is busy with the
                 // blocking import call below.
-                Thread progressThread = new Thread(() => GetProgress(jobId, command.CrmConnectionString));
+                Thread progressThread = new Thread(() => GetProgress(jobId, command.CrmConnectionString, false));
 
                 progressThread.Start();
 
@@ -413,7 +417,7 @@ namespace Solution.Cmd.Helper
 
                 ConsoleHelper.Write("Retrieving current solution import status ...", ConsoleColor.Cyan);
 
-                Thread progressThread = new Thread(() => GetProgress(jobId, command.CrmConnectionString));
+                Thread progressThread = new Thread(() => GetProgress(jobId, command.CrmConnectionString, true));
 
                 progressThread.Start();
 
@@ -421,6 +425,12 @@ namespace Solution.Cmd.Helper
                 // reaches 100, or HasFailed is set.
                 while (IsCurrentImportRunning)
                 {
+                }
+
+                // GetProgress has shown the error that ended the wait.
+                if (HasFailed)
+                {
+                    return;
                 }
 
                 Console.WriteLine();
@@ -499,64 +509,82 @@ namespace Solution.Cmd.Helper
         }
 
         /// <summary>
-        /// Polls the import job once a second by calling itself after each pause. Each call opens a
-        /// fresh connection.
+        /// Polls the import job once a second in a loop. Each poll opens a fresh connection.
         /// </summary>
-        static void GetProgress(Guid importId, string crmConnectionString)
+        static void GetProgress(Guid importId, string crmConnectionString, bool followsExistingJob)
         {
-            if (HasFailed)
+            while (true)
             {
-                IsCurrentImportRunning = false;
-
-                return;
-            }
-
-            try
-            {
-                CrmConnection newConnection = CrmConnection.Parse(crmConnectionString);
-
-                newConnection.Timeout = new TimeSpan(1, 0, 0);
-
-                IOrganizationService organizationService = new OrganizationService(newConnection);
-
-                // May throw before the server has created the job record for a new import. The
-                // empty catch below then retries after the pause.
-                Entity importJob = organizationService.Retrieve("importjob", importId, new ColumnSet(true));
-
-                // Progress is a percentage, for example 42.5: the bar is drawn at 42 and the label
-                // reads "42.50%".
-                decimal progress = Convert.ToDecimal(importJob["progress"]);
-
-                // A completedon value ends polling even when progress is below 100.
-                if (importJob.Attributes.Contains("completedon"))
+                if (HasFailed)
                 {
                     IsCurrentImportRunning = false;
 
                     return;
                 }
 
-                // Reaching 100 ends polling even before completedon is set.
-                if (progress == 100)
+                bool jobRead = false;
+
+                try
                 {
-                    IsCurrentImportRunning = false;
+                    CrmConnection newConnection = CrmConnection.Parse(crmConnectionString);
 
-                    return;
+                    newConnection.Timeout = new TimeSpan(1, 0, 0);
+
+                    IOrganizationService organizationService = new OrganizationService(newConnection);
+
+                    // May throw before the server has created the job record for a new import. The
+                    // catch below then retries after the pause.
+                    Entity importJob = organizationService.Retrieve("importjob", importId, new ColumnSet(true));
+
+                    // Progress is a percentage, for example 42.5: the bar is drawn at 42 and the label
+                    // reads "42.50%".
+                    decimal progress = Convert.ToDecimal(importJob["progress"]);
+
+                    jobRead = true;
+
+                    // A completedon value ends polling even when progress is below 100.
+                    if (importJob.Attributes.Contains("completedon"))
+                    {
+                        IsCurrentImportRunning = false;
+
+                        return;
+                    }
+
+                    // Reaching 100 ends polling even before completedon is set.
+                    if (progress == 100)
+                    {
+                        IsCurrentImportRunning = false;
+
+                        return;
+                    }
+                    else
+                    {
+                        IsCurrentImportRunning = true;
+                    }
+
+                    // Drawn after the checks, since drawing throws when the output is redirected.
+                    ConsoleHelper.RenderConsoleProgress((int)progress, string.Format("Importing solution ... ({0}%)", progress.ToString("0.00")));
                 }
-                else
+                catch (Exception ex)
                 {
-                    IsCurrentImportRunning = true;
+                    // A followed job has its record already, so an error in reading it ends the
+                    // wait as a failure. A drawing error is passed over.
+                    if (followsExistingJob && !jobRead)
+                    {
+                        Logger.Write(string.Format("Error : {0}", ex));
+
+                        ConsoleHelper.WriteError(ex.ToString());
+
+                        HasFailed = true;
+
+                        IsCurrentImportRunning = false;
+
+                        return;
+                    }
                 }
 
-                // Drawn after the checks, since drawing throws when the output is redirected.
-                ConsoleHelper.RenderConsoleProgress((int)progress, string.Format("Importing solution ... ({0}%)", progress.ToString("0.00")));
+                Thread.Sleep(1000);
             }
-            catch (Exception)
-            {
-            }
-
-            Thread.Sleep(1000);
-
-            GetProgress(importId, crmConnectionString);
         }
 
         /// <summary>

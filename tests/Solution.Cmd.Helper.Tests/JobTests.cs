@@ -121,6 +121,40 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         /// <summary>
+        /// Runs the tool in a terminal that script(1) gives it, since a prompt reads keys only from
+        /// one, and types the key once the output holds the prompt and atPrompt has run.
+        /// </summary>
+        Tuple<int, string> RunInTerminal(string prompt, Action atPrompt, string key, params string[] args)
+        {
+            string command = "mono Solution.Cmd.Helper.exe " + string.Join(" ", args.Select(a => "'" + a.Replace("{url}", this.url) + "'"));
+            ProcessStartInfo start = new ProcessStartInfo("script", "-qec \"" + command + "\" /dev/null")
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["TERM"] = "xterm";
+
+            StringBuilder output = new StringBuilder();
+            Process tool = Process.Start(start);
+            tool.OutputDataReceived += (sender, e) => { lock (output) { output.AppendLine(e.Data); } };
+            tool.BeginOutputReadLine();
+            WaitFor(() => { lock (output) { return output.ToString().Contains(prompt); } });
+            atPrompt();
+            tool.StandardInput.Write(key);
+            tool.StandardInput.Flush();
+
+            if (!tool.WaitForExit(60000))
+            {
+                tool.Kill();
+            }
+
+            tool.WaitForExit();
+            return Tuple.Create(tool.ExitCode, output.ToString());
+        }
+
+        /// <summary>
         /// Writes a solution zip: solution.xml naming it, and more entries for the import to step
         /// through.
         /// </summary>
@@ -194,6 +228,11 @@ namespace Solution.Cmd.Helper.Tests
             Assert.Equal(3, run.Item1);
             Assert.Contains("Do you want to continue?", run.Item2);
             Assert.Empty(this.ServerRequests);
+
+            Tuple<int, string> one = this.RunInTerminal("Do you want to continue?", () => { }, "1", "/operation:publish", Connection, "/confirmprompt");
+
+            Assert.Equal(0, one.Item1);
+            Assert.Contains("published all customizations", this.ServerOutput);
         }
 
         [Fact]
@@ -219,6 +258,7 @@ namespace Solution.Cmd.Helper.Tests
 
             Assert.Equal(0, deleted.Item1);
             Assert.Contains("Deleting solution from CRM ...Done !", deleted.Item2);
+            Assert.Equal(1, missing.Item1);
             Assert.Contains("Unable to find solution with name : Sales", missing.Item2);
             Assert.Contains("Delete solution", this.ServerOutput);
         }
@@ -260,14 +300,23 @@ namespace Solution.Cmd.Helper.Tests
             Assert.Equal(21, results.Elements("entry").Count());
         }
 
-        [Fact]
-        public void J8_ImportFollowsTheUnfinishedJobToItsEnd()
+        /// <summary>
+        /// Kills an import once the server has it, which leaves its job unfinished there.
+        /// </summary>
+        string LeaveAnUnfinishedImport()
         {
             this.StartServer(500);
             string solution = this.WriteSolution("Sales", 8);
             Process first = Start("Solution.Cmd.Helper.exe", "/operation:import", Connection.Replace("{url}", this.url), "/solutionfilepath:" + solution, "/logfilepath:" + this.folder + "/first.xml", "/noprompt");
             WaitFor(() => this.ServerOutput.Contains("Execute ImportSolution"));
             first.Kill();
+            return solution;
+        }
+
+        [Fact]
+        public void J8_ImportFollowsTheUnfinishedJobToItsEnd()
+        {
+            string solution = this.LeaveAnUnfinishedImport();
 
             Tuple<int, string> run = this.Import(solution);
 
@@ -275,6 +324,20 @@ namespace Solution.Cmd.Helper.Tests
             Assert.Contains("Retrieving current solution import status ...", run.Item2);
             Assert.Single(this.ServerRequests, line => line == "Execute ImportSolution");
             Assert.Equal("success", (string)XElement.Load(Path.Combine(this.folder, "import.xml")).Attribute("result"));
+        }
+
+        [Fact]
+        public async Task J8_LosingTheFollowedJobFailsTheOperation()
+        {
+            string solution = this.LeaveAnUnfinishedImport();
+
+            Task<Tuple<int, string>> running = Task.Run(() => this.Import(solution));
+            WaitFor(() => this.ServerRequests.Count(line => line == "RetrieveMultiple importjob") == 2);
+            this.StopServer();
+            Tuple<int, string> run = await running;
+
+            Assert.Equal(1, run.Item1);
+            Assert.DoesNotContain("Saving solution import log file", run.Item2);
         }
 
         [Fact]
@@ -300,6 +363,11 @@ namespace Solution.Cmd.Helper.Tests
             Assert.Equal(1, notAsked.Item1);
             Assert.Contains("Exception", notAsked.Item2);
             Assert.DoesNotContain("Retry (r) or abort (a) ?", notAsked.Item2);
+
+            Tuple<int, string> retried = this.RunInTerminal("Retry (r) or abort (a) ?", () => this.StartServer(), "r", "/operation:publish", Connection);
+
+            Assert.Equal(0, retried.Item1);
+            Assert.Contains("published all customizations", this.ServerOutput);
         }
 
         [Fact]
