@@ -182,19 +182,19 @@ namespace Solution.Cmd.Helper
 
                 switch (command.Operation)
                 {
-                    case "delete":
+                    case OperationTypes.Delete:
                         Delete(command);
                         break;
 
-                    case "export":
+                    case OperationTypes.Export:
                         Export(command);
                         break;
 
-                    case "import":
+                    case OperationTypes.Import:
                         Import(command);
                         break;
 
-                    case "publish":
+                    case OperationTypes.Publish:
                         Publish(command);
                         break;
 
