@@ -9,7 +9,7 @@ namespace Solution.Cmd.Helper
     public class ConsoleHelper
     {
         /// <summary>
-        /// The width used for centering matches the 150 columns set in SetConsoleSize.
+        /// The width used for centering, and the number of columns set in SetConsoleSize.
         /// </summary>
         private const int CONSOLE_WIDTH = 150;
 
@@ -109,7 +109,7 @@ namespace Solution.Cmd.Helper
             int width = System.Console.WindowWidth - 1;
             // The bar fills a share of the window width minus one column, which avoids a wrap. For
             // example, a width of 149 at 50% gives 74 filled cells and 75 blanks.
-            int numberOfDashes = (int)((double)width * (double)percentage / 100);
+            int numberOfDashes = (int)((double)width * percentage / 100);
             // A percentage above 100 makes the blank count negative, and the string constructor
             // then throws.
             string progress = new string('▒', numberOfDashes) + (new string(' ', (width - numberOfDashes)));
@@ -133,7 +133,7 @@ namespace Solution.Cmd.Helper
             try
             {
                 Console.WindowHeight = 55;
-                Console.WindowWidth = 150;
+                Console.WindowWidth = CONSOLE_WIDTH;
                 // Any of these sizes can fail on a small screen or a redirected console, so errors
                 // are ignored and the current size is kept.
                 Console.BufferHeight = 9999;
