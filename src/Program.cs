@@ -226,9 +226,7 @@ namespace Solution.Cmd.Helper
             // is written just after the return below.
             if (HasFailed && !command.NoPrompt)
             {
-                bool shouldRetry = ConsoleHelper.AskForRetry();
-
-                if (shouldRetry)
+                if (ConsoleHelper.AskForRetry())
                 {
                     Execute(command);
 
@@ -395,7 +393,7 @@ namespace Solution.Cmd.Helper
 
                 progressThread.Start();
 
-                ImportSolutionResponse response = (ImportSolutionResponse)OrganizationService.Execute(importSolutionRequest);
+                OrganizationService.Execute(importSolutionRequest);
 
                 // The import request returns only when the server has finished. Polling then
                 // stops, whatever progress it last showed.
