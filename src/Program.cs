@@ -170,7 +170,7 @@ namespace Solution.Cmd.Helper
 
             HasFailed = false;
 
-            Stopwatch w = new Stopwatch();
+            Stopwatch stopwatch = new Stopwatch();
 
             try
             {
@@ -178,7 +178,7 @@ namespace Solution.Cmd.Helper
 
                 // The stopwatch starts after connecting, so the logged duration covers only the
                 // operation itself.
-                w.Start();
+                stopwatch.Start();
 
                 switch (command.Operation)
                 {
@@ -215,11 +215,11 @@ namespace Solution.Cmd.Helper
             }
             finally
             {
-                w.Stop();
+                stopwatch.Stop();
 
-                Logger.Write(string.Format("Operation duration : {0}", w.Elapsed));
+                Logger.Write(string.Format("Operation duration : {0}", stopwatch.Elapsed));
 
-                Console.WriteLine("Operation completed! (Elapsed time : {0})", w.Elapsed);
+                Console.WriteLine("Operation completed! (Elapsed time : {0})", stopwatch.Elapsed);
             }
 
             // Each retry adds another "Execution stop" line for that call. The outer call's line
