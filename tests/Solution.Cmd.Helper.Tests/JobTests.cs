@@ -196,7 +196,7 @@ namespace Solution.Cmd.Helper.Tests
         [InlineData("solutionfilepath : folder '{folder}/none/out.zip' does not exist", "/operation:export", Connection, "/solutionname:S", "/solutionfilepath:{folder}/none/out.zip")]
         [InlineData("solutionfilepath parameter is missing", "/operation:import", Connection)]
         [InlineData("solutionfilepath : file '{folder}/none.zip' was not found", "/operation:import", Connection, "/solutionfilepath:{folder}/none.zip")]
-        public void J1_InvalidParametersShowTheReasonAndUsageAndExitWithTwo(string reason, params string[] args)
+        public void InvalidParametersShowTheReasonAndUsageAndExitWithTwo(string reason, params string[] args)
         {
             this.StartServer();
 
@@ -210,7 +210,7 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         [Fact]
-        public void J2_HeaderShowsTheVersionUnlessHidden()
+        public void HeaderShowsTheVersionUnlessHidden()
         {
             this.StartServer();
 
@@ -219,7 +219,7 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         [Fact]
-        public void J3_DeclinedConfirmPromptExitsWithThreeBeforeConnecting()
+        public void DeclinedConfirmPromptExitsWithThreeBeforeConnecting()
         {
             this.StartServer();
 
@@ -236,7 +236,7 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         [Fact]
-        public void J4_ConnectionStringWithoutUrlFailsTheOperation()
+        public void ConnectionStringWithoutUrlFailsTheOperation()
         {
             this.StartServer();
 
@@ -248,7 +248,7 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         [Fact]
-        public void J5_DeleteRemovesTheSolutionByUniqueName()
+        public void DeleteRemovesTheSolutionByUniqueName()
         {
             this.StartServer();
             Assert.Equal(0, this.Import(this.WriteSolution("Sales")).Item1);
@@ -264,7 +264,7 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         [Fact]
-        public void J6_ExportWritesTheZipManagedAndWithTheAskedSettings()
+        public void ExportWritesTheZipManagedAndWithTheAskedSettings()
         {
             this.StartServer();
             Assert.Equal(0, this.Import(this.WriteSolution("Sales")).Item1);
@@ -284,7 +284,7 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         [Fact]
-        public void J7_ImportPollsTheJobAndSavesItsResults()
+        public void ImportPollsTheJobAndSavesItsResults()
         {
             this.StartServer(100);
 
@@ -314,7 +314,7 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         [Fact]
-        public void J8_ImportFollowsTheUnfinishedJobToItsEnd()
+        public void ImportFollowsTheUnfinishedJobToItsEnd()
         {
             string solution = this.LeaveAnUnfinishedImport();
 
@@ -327,7 +327,7 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         [Fact]
-        public async Task J8_LosingTheFollowedJobFailsTheOperation()
+        public async Task LosingTheFollowedJobFailsTheOperation()
         {
             string solution = this.LeaveAnUnfinishedImport();
 
@@ -341,7 +341,7 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         [Fact]
-        public void J9_PublishPublishesAllCustomizations()
+        public void PublishPublishesAllCustomizations()
         {
             this.StartServer();
 
@@ -353,7 +353,7 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         [Fact]
-        public void J10_FailureAsksToRetryUnlessNoPromptAndExitsWithOne()
+        public void FailureAsksToRetryUnlessNoPromptAndExitsWithOne()
         {
             Tuple<int, string> asked = this.Run("/operation:publish", Connection);
             Tuple<int, string> notAsked = this.Run("/operation:publish", Connection, "/noprompt");
@@ -371,7 +371,7 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         [Fact]
-        public void J10_ImportThatTheServerRefusesFailsTheOperation()
+        public void ImportThatTheServerRefusesFailsTheOperation()
         {
             this.StartServer();
             string notAZip = Path.Combine(this.folder, "notazip.zip");
@@ -384,7 +384,7 @@ namespace Solution.Cmd.Helper.Tests
         }
 
         [Fact]
-        public void J11_ProcessLogRecordsEachStepAndTheError()
+        public void ProcessLogRecordsEachStepAndTheError()
         {
             this.StartServer();
 
